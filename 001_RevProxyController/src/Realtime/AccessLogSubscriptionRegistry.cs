@@ -1,0 +1,62 @@
+using System.Collections.Concurrent;
+
+namespace RevProxy.Controller.Realtime;
+
+/// <summary>
+/// Per-subscription state Hub keeps per connection. SiteId is the only required field
+/// (foundation §13.2 requires site-scoped subscriptions for operators); Filter narrows
+/// the stream further per §13.4 ("live tail with filters").
+/// </summary>
+/// <param name="SiteId">Subscribed site. Always required.</param>
+/// <param name="Filter">Optional client-supplied filter; null = broadcast every persisted row for the site.</param>
+public sealed record AccessLogSubscription(Guid SiteId, Models.AccessLogFilter? Filter);
+
+/// <summary>
+/// Process-local map of <c>connection-id → AccessLogSubscription</c> the Hub uses to
+/// decide which connections receive each persisted access-log row.
+/// </summary>
+/// <remarks>
+/// Sim-scope decision (2026-12-26): the cardinality is bounded (foundation §28 scenario
+/// 16 caps at sub-thousand SSE connections per Controller replica) so a
+/// <see cref="ConcurrentDictionary{TKey,TValue}"/>-backed registry is the right size for
+/// Unit 1. A horizontally sharded Controller (Unit 2+) would route broadcasts via a
+/// shared message bus + per-node Hub gateway; the registry stays per-node.
+/// </remarks>
+public sealed class AccessLogSubscriptionRegistry
+{
+    /// <summary>
+    /// Keys compare ordinally, so connection ids that differ only in case are kept as separate
+    /// subscriptions.
+    /// </summary>
+    private readonly ConcurrentDictionary<string, AccessLogSubscription> _subscriptions = new(StringComparer.Ordinal);
+
+    /// <summary>Insert or replace the subscription for a connection id.</summary>
+    public void Set(string connectionId, AccessLogSubscription subscription)
+    {
+        ArgumentException.ThrowIfNullOrEmpty(connectionId);
+        ArgumentNullException.ThrowIfNull(subscription);
+        // Indexer assignment replaces any earlier subscription for the same connection, so
+        // re-subscribing moves a connection to the new site and filter instead of adding a second
+        // entry.
+        _subscriptions[connectionId] = subscription;
+    }
+
+    /// <summary>Drop a subscription when a Hub connection drops. Idempotent on unknown ids.</summary>
+    public void Remove(string connectionId)
+    {
+        // Null or empty ids return early instead of throwing, so a disconnect handler can call
+        // this without checking the id first.
+        if (string.IsNullOrEmpty(connectionId))
+        {
+            return;
+        }
+        _subscriptions.TryRemove(connectionId, out _);
+    }
+
+    /// <summary>Number of currently-registered subscriptions. Diagnostic only.</summary>
+    public int Count => _subscriptions.Count;
+
+    /// <summary>Point-in-time snapshot in <c>connection-id, subscription</c> shape.</summary>
+    public IReadOnlyDictionary<string, AccessLogSubscription> Snapshot() =>
+        new Dictionary<string, AccessLogSubscription>(_subscriptions, StringComparer.Ordinal);
+}
