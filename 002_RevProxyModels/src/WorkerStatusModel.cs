@@ -18,3 +18,9 @@ public enum WorkerStatusModel : int
     Degraded  = 8,
     Offline   = 16
 }
+
+public static class WorkerStatusModelExtensions
+{
+    public static bool IsConnected(this WorkerStatusModel status) =>
+        status.HasFlag(WorkerStatusModel.Connected);
+}

@@ -486,7 +486,7 @@ namespace RevProxy.Controller.Controllers
 			var workerIds = latestSamples.Select(s => s.WorkerId).ToArray();
 			var workerNames = await m_prodDbContext.Workers
 				.Where(w => workerIds.Contains(w.WorkerId))
-				.Select(w => new { w.WorkerId, WorkerName = w.Name })
+				.Select(w => new { w.WorkerId, w.WorkerName })
 				.ToDictionaryAsync(w => w.WorkerId, w => w.WorkerName, cancellationToken);
 
 			var workers = latestSamples.Select(row => new WorkerHealthSnapshotModel

@@ -46,7 +46,7 @@ public abstract class SiteResourceControllerBase : ControllerBase
     {
         NotificationPublisher.Enqueue(new NotificationHintModel
         {
-            EventType = NotificationEventTypeModel.SiteChanged,
+            EventType = NotificationEventTypeModel.SiteConfigUpdated,
             SiteId = site.SiteId,
             CertificateId = null,
             Generation = site.ConfigGeneration

@@ -44,7 +44,7 @@ public sealed class UserController : ControllerBase
         });
     }
 
-    private static UserRoles ParseRolesClaim(ClaimsPrincipal principal)
+    internal static UserRoles ParseRolesClaim(ClaimsPrincipal principal)
     {
         // Only the first revproxy_roles claim is read.
         var claim = principal.FindFirst("revproxy_roles");

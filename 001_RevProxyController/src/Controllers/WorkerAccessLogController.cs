@@ -52,8 +52,8 @@ public sealed class WorkerAccessLogController : ControllerBase
 
         var organizationIdBySite = await _prodDbContext.Sites
             .AsNoTracking()
-            .Where(s => siteIds.Contains(s.Id))
-            .Select(s => new { SiteId = s.Id, s.OrganizationId })
+            .Where(s => siteIds.Contains(s.SiteId))
+            .Select(s => new { s.SiteId, s.OrganizationId })
             .ToDictionaryAsync(row => row.SiteId, row => row.OrganizationId, cancellationToken);
 
         var entries = new List<RevProxy.Controller.Data.Telemetry.AccessLogEntity>(batch.Entries.Count);
@@ -64,38 +64,30 @@ public sealed class WorkerAccessLogController : ControllerBase
 
             entries.Add(new RevProxy.Controller.Data.Telemetry.AccessLogEntity
             {
-                Id = Guid.CreateVersion7(),
-                Timestamp = entry.Request.Timestamp.UtcDateTime,
+                OccurredAt = entry.Request.Timestamp.UtcDateTime,
                 OrganizationId = organizationId,
                 SiteId = siteId,
-                Family = entry.Request.Family,
+                Host = entry.Request.TargetUrl.Host,
                 Method = entry.Request.Method,
-                TargetUrl = entry.Request.TargetUrl,
-                ContentLength = entry.Request.ContentLength,
+                Path = entry.Request.TargetUrl.AbsolutePath,
+                Query = entry.Request.TargetUrl.Query is { Length: > 1 } query ? query[1..] : null,
+                RequestBytes = entry.Request.ContentLength,
                 Protocol = entry.Request.Protocol,
-                Headers = entry.Request.Headers,
-                RemoteBrowserIp = entry.Request.RemoteBrowserIp,
+                ClientIp = entry.Request.RemoteBrowserIp,
                 UserAgent = entry.Request.UserAgent,
-                StatusCode = entry.Response.StatusCode,
-                Medium = entry.Response.Medium,
-                SizeBytes = entry.Response.SizeBytes,
-                Duration = entry.Response.Duration,
+                Status = entry.Response.StatusCode,
+                ResponseBytes = entry.Response.SizeBytes,
                 DurationMs = entry.Response.Duration.TotalMilliseconds,
-                ResponseHeaders = entry.Response.Headers,
-                LocalInternalIp = entry.Proxy.LocalInternalIp,
-                LocalProxyIp = entry.Proxy.LocalProxyIp,
-                GatewayInternalIp = entry.Proxy.GatewayInternalIp,
-                Location = entry.Proxy.Location,
+                Region = entry.Proxy.Location,
             });
         }
 
-        await _telemetryDbContext.AccessLogEntry.AddRangeAsync(entries, cancellationToken);
+        await _telemetryDbContext.AccessLog.AddRangeAsync(entries, cancellationToken);
         var affected = await _telemetryDbContext.SaveChangesAsync(cancellationToken);
 
         _logger.LogInformation("Worker batch ingested {Count} access-log entries.", affected);
 
-        foreach (var entry in entries)
-            _broadcaster.Publish(entry);
+        await _broadcaster.BroadcastAsync(entries, cancellationToken);
 
         return Ok(new { Received = batch.Entries.Count, Stored = affected });
     }

@@ -56,8 +56,7 @@ public sealed class WorkersController : ControllerBase
 
         if (status.HasValue)
         {
-            // The cast assumes both status enums share the same numeric values.
-            query = query.Where(worker => worker.Status == (WorkerStatus)status.Value);
+            query = query.Where(worker => worker.Status == status.Value);
         }
 
         // Paging needs a fixed order, so results are sorted by region and then by worker name.

@@ -12,11 +12,11 @@ public sealed class WorkerEntity
     public Guid RegionId { get; set; }
     public RegionEntity? Region { get; set; }
     /// <summary>
-    /// Roles is typed as a model enum; new workers default to the edge role.
+    /// Roles is typed as a model enum; new workers default to the frontend-worker role.
     /// </summary>
-    public NodeRoleModel Roles { get; set; } = NodeRoleModel.Edge;
+    public NodeRoleModel Roles { get; set; } = NodeRoleModel.FrontendWorker;
     public required string Pool { get; set; }
-    public WorkerStatusModel Status { get; set; } = WorkerStatusModel.Online;
+    public WorkerStatusModel Status { get; set; } = WorkerStatusModel.Connected;
     /// <summary>
     /// Compared against SiteEntity.ConfigGeneration to tell whether a worker has applied the latest
     /// config.

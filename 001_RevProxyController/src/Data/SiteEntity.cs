@@ -21,7 +21,7 @@ public sealed class SiteEntity
     public List<string> HostNames { get; set; } = new();
     public string? AcmeDirectoryUrl { get; set; }
     public string? AcmeAccountEmail { get; set; }
-    public ResourceStatusModel Status { get; set; } = ResourceStatusModel.ActivePending;
+    public ResourceStatusModel Status { get; set; } = ResourceStatusModel.Enabled;
     /// <summary>
     /// Starts at 1 so a worker whose AppliedConfigGeneration is still the default 0 compares as
     /// behind.

@@ -22,7 +22,7 @@ public sealed record AccessLogSubscription(Guid SiteId, Models.AccessLogFilter? 
 /// Unit 1. A horizontally sharded Controller (Unit 2+) would route broadcasts via a
 /// shared message bus + per-node Hub gateway; the registry stays per-node.
 /// </remarks>
-public sealed class AccessLogSubscriptionRegistry
+public sealed partial class AccessLogSubscriptionRegistry
 {
     /// <summary>
     /// Keys compare ordinally, so connection ids that differ only in case are kept as separate

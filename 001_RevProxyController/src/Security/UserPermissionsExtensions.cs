@@ -7,21 +7,21 @@ namespace RevProxy.Controller.Security;
 /// coarse <see cref="UserRoles"/>.
 ///
 /// Mapping:
-/// - <see cref="UserRoles.Administrator"/> carries every permission.
-/// - <see cref="UserRoles.PartialAdministrator"/> may read any user.
-/// - <see cref="UserRoles.ProjectOwner"/> carries the per-environment
+/// - <see cref="UserRoles.PlatformAdmin"/> carries every permission.
+/// - <see cref="UserRoles.PlatformSupport"/> may view all organizations.
+/// - <see cref="UserRoles.OrgAdmin"/> carries the organization
 ///   management permissions. Platform-admin permissions stay off.
-/// - Every role carries the shared settings read permission.
+/// - Every role carries the audit read permission.
 /// </summary>
 public static class UserPermissionsExtensions
 {
     public static UserPermissions DeriveFrom(UserRoles roles)
     {
-        var isAdmin = roles.HasFlag(UserRoles.Administrator);
-        var isProjectOwner = roles.HasFlag(UserRoles.ProjectOwner);
-        // An owner is treated as a project user, so owners always receive SettingsRead below.
-        var isProjectUser = roles.HasFlag(UserRoles.ProjectUser) | isProjectOwner;
-        var canReadAnyUser = isAdmin || roles.HasFlag(UserRoles.PartialAdministrator);
+        var isAdmin = roles.HasFlag(UserRoles.PlatformAdmin);
+        var isProjectOwner = roles.HasFlag(UserRoles.OrgAdmin);
+        // An org admin is treated as an org member, so org admins always receive CanReadAudit below.
+        var isProjectUser = roles.HasFlag(UserRoles.OrgMember) | isProjectOwner;
+        var canReadAnyUser = isAdmin || roles.HasFlag(UserRoles.PlatformSupport);
 
         // Starts empty, so a value with no recognised flags gets no permissions at all.
         UserPermissions permissions = 0;
@@ -29,33 +29,33 @@ public static class UserPermissionsExtensions
         if (isAdmin)
         {
             permissions |=
-                UserPermissions.TemplatesRead |
-                UserPermissions.TemplatesWrite |
-                UserPermissions.UsersRead |
-                UserPermissions.UsersWrite |
-                UserPermissions.ReleasesPublish;
+                UserPermissions.IsPlatformAdmin |
+                UserPermissions.CanManageOrganizations |
+                UserPermissions.CanManageJoinTokens |
+                UserPermissions.CanManageRegions |
+                UserPermissions.CanReplayOutbox;
         }
 
         if (canReadAnyUser)
         {
-            permissions |= UserPermissions.UsersReadAny;
+            permissions |= UserPermissions.CanViewAllOrgs;
         }
 
-        // Admins receive the environment permissions too, even without the ProjectOwner flag.
+        // Admins receive the organization permissions too, even without the OrgAdmin flag.
         if (isProjectOwner || isAdmin)
         {
             permissions |=
-                UserPermissions.SettingsWriteDraft |
-                UserPermissions.OverridesManage |
-                UserPermissions.EnvironmentsManage |
-                UserPermissions.CertificatesImport;
+                UserPermissions.CanManageSites |
+                UserPermissions.CanManageCertificates |
+                UserPermissions.CanManageOrgUsers |
+                UserPermissions.CanManageServiceAccounts;
         }
 
-        // PartialAdministrator alone gets SettingsRead through canReadAnyUser; a value with none
+        // PlatformSupport alone gets CanReadAudit through canReadAnyUser; a value with none
         // of these flags still gets nothing.
         if (isProjectUser || canReadAnyUser)
         {
-            permissions |= UserPermissions.SettingsRead;
+            permissions |= UserPermissions.CanReadAudit;
         }
 
         return permissions;

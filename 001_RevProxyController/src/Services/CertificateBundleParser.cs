@@ -123,14 +123,14 @@ public static class CertificateBundleParser
                 | X509ChainStatusFlags.HasNotSupportedNameConstraint
                 | X509ChainStatusFlags.HasNotPermittedNameConstraint
                 | X509ChainStatusFlags.HasExcludedNameConstraint
-                | X509ChainStatusFlags.NoIssuanceChainPolicy)) != X509ChainStatusFlags.NoFlag)
+                | X509ChainStatusFlags.NoIssuanceChainPolicy)) != X509ChainStatusFlags.NoError)
             {
                 return (Array.Empty<CertificateChainElementModel>(), $"Certificate chain rejected: {status.Status} ({status.StatusInformation.Trim()}).");
             }
 
             // An incomplete path only fails when the caller supplied a chain that was expected to
             // close it.
-            if ((status.Status & X509ChainStatusFlags.PartialChain) != X509ChainStatusFlags.NoFlag && chainProvided)
+            if ((status.Status & X509ChainStatusFlags.PartialChain) != X509ChainStatusFlags.NoError && chainProvided)
             {
                 return (Array.Empty<CertificateChainElementModel>(), "Supplied chain does not extend the leaf certificate to a complete path.");
             }
