@@ -27,8 +27,9 @@ public sealed class RoleMappingClaimsTransformation : IClaimsTransformation
 
         var mapping = _options.CurrentValue;
         var roleClaimType = identity.RoleClaimType;
-        // Roles from both the standard and the identity's own claim type are merged, compared
-        // case-insensitively, so "RevProxy.Operator" and "revproxy.operator" count as one.
+        // Roles from both the standard and the identity's own claim type are merged, and triggers
+        // match them case-insensitively. Whether the built-in role is already held is checked
+        // exactly, as IsInRole compares ordinally: "revproxy.operator" still earns "RevProxy.Operator".
         var existingRoles = identity
             .FindAll(ClaimTypes.Role)
             .Concat(identity.FindAll(roleClaimType))
@@ -68,7 +69,7 @@ public sealed class RoleMappingClaimsTransformation : IClaimsTransformation
     {
         // Skips the lookup when the user already holds the target role, so a repeated
         // transformation never adds duplicate claims.
-        if (existingRoles.Contains(roleToAdd))
+        if (identity.HasClaim(ClaimTypes.Role, roleToAdd) || identity.HasClaim(roleClaimType, roleToAdd))
         {
             return;
         }
