@@ -33,6 +33,8 @@ public sealed class ControllerFactory : WebApplicationFactory<Program>
         ["RateLimiting:PermitsPerMinute"] = "0",
     };
 
+    public Action<IServiceCollection>? TestServices { get; set; }
+
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("ConnectionStrings:RevProxy", $"Data Source={Path.Combine(Directory, "revproxy.db")}");
@@ -45,12 +47,16 @@ public sealed class ControllerFactory : WebApplicationFactory<Program>
             builder.UseSetting(key, value);
         }
 
-        builder.ConfigureTestServices(services => services.PostConfigure<JwtBearerOptions>(JwtBearerDefaults.AuthenticationScheme, options =>
+        builder.ConfigureTestServices(services =>
         {
-            options.ConfigurationManager = null;
-            options.TokenValidationParameters.IssuerSigningKey = SigningKey;
-            options.TokenValidationParameters.ValidIssuer = Issuer;
-        }));
+            services.PostConfigure<JwtBearerOptions>(JwtBearerDefaults.AuthenticationScheme, options =>
+            {
+                options.ConfigurationManager = null;
+                options.TokenValidationParameters.IssuerSigningKey = SigningKey;
+                options.TokenValidationParameters.ValidIssuer = Issuer;
+            });
+            TestServices?.Invoke(services);
+        });
     }
 
     public static string CreateToken(

@@ -153,6 +153,7 @@ public sealed class ClustersController : SiteResourceControllerBase
         AddAudit("delete", "cluster", cluster.ClusterId);
         EnqueueSiteChanged(site);
         await DbContext.SaveChangesAsync(cancellationToken);
+        SetSiteETag(site);
 
         return NoContent();
     }

@@ -171,6 +171,7 @@ public sealed class RoutesController : SiteResourceControllerBase
         EnqueueSiteChanged(site);
 
         await DbContext.SaveChangesAsync(cancellationToken);
+        SetSiteETag(site);
         return NoContent();
     }
 }
