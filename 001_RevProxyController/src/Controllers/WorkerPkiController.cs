@@ -92,6 +92,7 @@ public sealed class WorkerPkiController : ControllerBase
         var newCertificate = new WorkerCertificateEntity
         {
             WorkerId = workerId,
+            OrganizationId = worker.OrganizationId,
             Thumbprint = CertHelpers.ThumbprintSha256(leafCertificate),
             SerialNumber = leafCertificate.SerialNumber,
             LeafCertificatePem = signed.LeafPem,
