@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Certificate;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using RevProxy.Controller.Data;
@@ -60,7 +61,7 @@ builder.Services.AddHealthChecks()
     .AddCheck<CertificateAuthorityHealthCheck>("worker-ca");
 builder.Services.AddRevProxyRateLimiting(configuration);
 builder.AddRevProxyObservability();
-builder.Services.AddSignalR();
+builder.Services.AddSignalR(options => options.AddFilter<CurrentUserHubFilter>());
 
 var oidc = configuration.GetSection(OidcAuthenticationOptions.SectionName).Get<OidcAuthenticationOptions>() ?? new OidcAuthenticationOptions();
 builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)

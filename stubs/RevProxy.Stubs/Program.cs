@@ -76,4 +76,6 @@ app.MapPost("/token", async (HttpRequest request) =>
     return Results.Json(new { access_token = token, token_type = "Bearer", expires_in = 3600 });
 });
 
+app.MapOtlpCollector();
+
 app.Run();

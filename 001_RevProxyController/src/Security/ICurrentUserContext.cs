@@ -1,4 +1,5 @@
 using System.Security.Claims;
+using Microsoft.AspNetCore.SignalR;
 using RevProxy.Controller.Controllers;
 using RevProxy.Controller.Data;
 using RevProxy.Models;
@@ -27,8 +28,13 @@ public sealed class HttpCurrentUserContext : ICurrentUserContext
         _httpContextAccessor = httpContextAccessor;
     }
 
+    /// <summary>
+    /// The caller of a hub method, handed on by <see cref="CurrentUserHubFilter"/>.
+    /// </summary>
+    internal ClaimsPrincipal? HubCaller { get; set; }
+
     private ClaimsPrincipal? Caller =>
-        _httpContextAccessor.HttpContext?.User is { Identity.IsAuthenticated: true } user ? user : null;
+        (HubCaller ?? _httpContextAccessor.HttpContext?.User) is { Identity.IsAuthenticated: true } user ? user : null;
 
     public bool IsCrossOrg => Caller is not { } caller
         || caller.IsInRole("RevProxy.PlatformAdmin")
@@ -38,4 +44,23 @@ public sealed class HttpCurrentUserContext : ICurrentUserContext
         Guid.TryParse(Caller?.FindFirst("org_id")?.Value, out var organizationId)
             ? organizationId
             : RevProxyDbContext.PlatformOrganizationId;
+}
+
+/// <summary>
+/// A hub method can run after the request that opened its connection has ended (long polling),
+/// with no HttpContext; this hands the hub's own caller to the current user context instead.
+/// </summary>
+public sealed class CurrentUserHubFilter : IHubFilter
+{
+    public ValueTask<object?> InvokeMethodAsync(
+        HubInvocationContext invocationContext,
+        Func<HubInvocationContext, ValueTask<object?>> next)
+    {
+        if (invocationContext.ServiceProvider.GetRequiredService<ICurrentUserContext>() is HttpCurrentUserContext currentUser)
+        {
+            currentUser.HubCaller = invocationContext.Context.User;
+        }
+
+        return next(invocationContext);
+    }
 }
