@@ -46,6 +46,13 @@ public sealed class Listener : IAsyncDisposable
             await context.Request.Body.CopyToAsync(body);
             listener!.Requests.Enqueue(new Received(context.Request.Path, context.Request.ContentType, body.ToArray()));
             context.Response.StatusCode = listener.StatusByPath.GetValueOrDefault(context.Request.Path, StatusCodes.Status200OK);
+            if (context.Request.ContentType == "application/grpc")
+            {
+                // One empty gRPC message and an OK status, as a collector answers an export.
+                context.Response.ContentType = "application/grpc";
+                await context.Response.Body.WriteAsync(new byte[5]);
+                context.Response.AppendTrailer("grpc-status", "0");
+            }
         });
         await app.StartAsync();
         var address = app.Services.GetRequiredService<IServer>().Features.GetRequiredFeature<IServerAddressesFeature>().Addresses.Single();

@@ -3,6 +3,8 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.DependencyInjection;
+using OpenTelemetry.Logs;
+using OpenTelemetry.Metrics;
 using OpenTelemetry.Trace;
 using RevProxy.Controller.Data;
 using RevProxy.Controller.Data.Telemetry;
@@ -202,6 +204,9 @@ public sealed class OtlpTests
         {
             factory.Settings["OTEL_EXPORTER_OTLP_ENDPOINT"] = collector.BaseAddress;
             await factory.CreateClient(new()).GetAsync("/api/user/me");
+            Assert.True(factory.Services.GetRequiredService<TracerProvider>().ForceFlush(10_000));
+            Assert.True(factory.Services.GetRequiredService<MeterProvider>().ForceFlush(10_000));
+            Assert.True(factory.Services.GetRequiredService<LoggerProvider>().ForceFlush(10_000));
         }
 
         using var quiet = new ControllerFactory();

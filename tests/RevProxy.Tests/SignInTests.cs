@@ -33,6 +33,21 @@ public sealed class SignInTests : IDisposable
             | UserPermissions.CanManageServiceAccounts | UserPermissions.CanReadAudit,
             me.Permissions);
         Assert.Equal(HttpStatusCode.Unauthorized, (await _factory.CreateClient(new()).GetAsync("/api/user/me")).StatusCode);
+        var unparsable = _factory.CreateClientWithToken(ControllerFactory.CreateToken(["revproxy.viewer"], revproxyRoles: "admin"));
+        Assert.Equal(UserPermissions.None, (await unparsable.GetFromJsonAsync<CurrentUserModel>("/api/user/me"))!.Permissions);
+    }
+
+    [Fact]
+    public async Task A_browser_hub_client_signs_in_with_the_access_token_query_value()
+    {
+        var anonymous = _factory.CreateClient(new());
+        var token = ControllerFactory.CreateToken(["revproxy.viewer"]);
+
+        var signedIn = await anonymous.PostAsync($"/hubs/access-log/negotiate?negotiateVersion=1&access_token={token}", null);
+        var bare = await anonymous.PostAsync("/hubs/access-log/negotiate?negotiateVersion=1", null);
+
+        Assert.Equal(HttpStatusCode.OK, signedIn.StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, bare.StatusCode);
     }
 
     [Fact]
@@ -126,6 +141,8 @@ public sealed class SignInTests : IDisposable
     [Theory]
     [InlineData(UserRoles.PlatformAdmin, (UserPermissions)0x7FF)]
     [InlineData(UserRoles.PlatformSupport, UserPermissions.CanViewAllOrgs | UserPermissions.CanReadAudit)]
+    [InlineData(UserRoles.OrgAdmin, UserPermissions.CanManageSites | UserPermissions.CanManageCertificates
+        | UserPermissions.CanManageOrgUsers | UserPermissions.CanManageServiceAccounts | UserPermissions.CanReadAudit)]
     [InlineData(UserRoles.OrgMember, UserPermissions.CanReadAudit)]
     [InlineData(UserRoles.None, UserPermissions.None)]
     public void DeriveFrom_maps_each_role(UserRoles roles, UserPermissions expected)
