@@ -8,6 +8,8 @@ namespace RevProxy.Controller;
 /// </summary>
 public static class CertHelpers
 {
+    private const string RsaAlgorithmOid = "1.2.840.113549.1.1.1";
+
     /// <summary>
     /// Every certificate in the PEM text, in order.
     /// </summary>
@@ -37,7 +39,7 @@ public static class CertHelpers
     public static X509Certificate2 LoadPemPair(string certificatePem, string privateKeyPem)
     {
         var certificate = X509Certificate2.CreateFromPem(certificatePem);
-        using AsymmetricAlgorithm key = certificate.GetRSAPublicKey() is null ? ECDsa.Create() : RSA.Create();
+        using AsymmetricAlgorithm key = certificate.GetKeyAlgorithm() == RsaAlgorithmOid ? RSA.Create() : ECDsa.Create();
         key.ImportFromPem(privateKeyPem);
         if (!key.ExportSubjectPublicKeyInfo().AsSpan().SequenceEqual(certificate.PublicKey.ExportSubjectPublicKeyInfo()))
         {
