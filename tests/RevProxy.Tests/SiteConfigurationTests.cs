@@ -154,6 +154,9 @@ public sealed class SiteConfigurationTests : IDisposable
             Assert.Equal(HttpStatusCode.BadRequest, (await _operator.PostAsJsonAsync(cas, new CreateUpstreamCaModel { Pem = bad })).StatusCode);
         }
 
+        Assert.Equal(HttpStatusCode.Conflict, (await _operator.SendAsync(Request(HttpMethod.Post, cas, new CreateUpstreamCaModel { Pem = CaPem("Stale", 10) }, "\"1\""))).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await _operator.SendAsync(Request(HttpMethod.Delete, $"{cas}/{listed[0].UpstreamCaId}", ifMatch: "\"1\""))).StatusCode);
+        Assert.Equal(2, (await _operator.GetFromJsonAsync<UpstreamCaModel[]>(cas))!.Length);
         Assert.Equal(HttpStatusCode.NoContent, (await _operator.DeleteAsync($"{cas}/{listed[0].UpstreamCaId}")).StatusCode);
         Assert.Single((await _operator.GetFromJsonAsync<UpstreamCaModel[]>(cas))!);
     }

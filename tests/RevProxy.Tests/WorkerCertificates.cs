@@ -21,7 +21,11 @@ public static class WorkerCertificates
         using var key = ECDsa.Create();
         var certificateAuthority = factory.Services.GetRequiredService<CertificateAuthorityService>();
         var signed = await certificateAuthority.SignCsrAsync(CreateCsr(key), new CommonName<string>(worker.WorkerName), null, default);
-        var certificate = X509Certificate2.CreateFromPem(signed.LeafPem);
+        return await factory.RecordAsync(worker, X509Certificate2.CreateFromPem(signed.LeafPem));
+    }
+
+    public static async Task<X509Certificate2> RecordAsync(this ControllerFactory factory, WorkerEntity worker, X509Certificate2 certificate)
+    {
         await factory.WithDbAsync(db =>
         {
             db.WorkerCertificates.Add(new WorkerCertificateEntity
@@ -30,8 +34,8 @@ public static class WorkerCertificates
                 OrganizationId = worker.OrganizationId,
                 Thumbprint = CertHelpers.ThumbprintSha256(certificate),
                 SerialNumber = certificate.SerialNumber,
-                LeafCertificatePem = signed.LeafPem,
-                NotAfter = signed.NotAfter,
+                LeafCertificatePem = certificate.ExportCertificatePem(),
+                NotAfter = certificate.NotAfter.ToUniversalTime(),
             });
             return Task.FromResult(0);
         });

@@ -51,6 +51,8 @@ public sealed class WorkerPkiTests : IDisposable
         using var foreignKey = ECDsa.Create();
         using var foreign = new CertificateRequest("CN=edge-1", foreignKey, HashAlgorithmName.SHA256)
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        // Recorded for the worker, so only the chain check can refuse it.
+        await _factory.RecordAsync(worker, foreign);
 
         Assert.Equal(HttpStatusCode.Accepted, await CallAsWorkerAsync(certificate));
         Assert.Equal(HttpStatusCode.Forbidden, await CallAsWorkerAsync(null));

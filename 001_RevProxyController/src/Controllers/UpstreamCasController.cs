@@ -58,6 +58,12 @@ public sealed class UpstreamCasController : SiteResourceControllerBase
             return NotFound();
         }
 
+        var generationCheck = CheckGeneration(site.ConfigGeneration);
+        if (generationCheck is not null)
+        {
+            return generationCheck;
+        }
+
         if (string.IsNullOrWhiteSpace(model.Pem))
         {
             return Problem("Pem is required.", statusCode: StatusCodes.Status400BadRequest);
@@ -132,6 +138,12 @@ public sealed class UpstreamCasController : SiteResourceControllerBase
         if (site is null)
         {
             return NotFound();
+        }
+
+        var generationCheck = CheckGeneration(site.ConfigGeneration);
+        if (generationCheck is not null)
+        {
+            return generationCheck;
         }
 
         var ca = await DbContext.UpstreamCertificateAuthorities

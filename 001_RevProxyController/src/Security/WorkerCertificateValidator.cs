@@ -175,7 +175,7 @@ public sealed class WorkerCertificateValidator
             chain.ChainPolicy.ExtraStore.Add(connectionCert);
         }
 
-        chain.Build(leaf);
+        var built = chain.Build(leaf);
 
         foreach (var status in chain.ChainStatus)
         {
@@ -192,12 +192,13 @@ public sealed class WorkerCertificateValidator
                     X509ChainStatusFlags.HasNotPermittedNameConstraint |
                     X509ChainStatusFlags.HasExcludedNameConstraint |
                     X509ChainStatusFlags.PartialChain |
+                    X509ChainStatusFlags.UntrustedRoot |
                     X509ChainStatusFlags.NoIssuanceChainPolicy)) != 0)
             {
                 return (false, $"Chain rejected: {status.Status} ({status.StatusInformation.Trim()})");
             }
         }
 
-        return (true, null);
+        return built ? (true, null) : (false, "Chain rejected: the chain does not end at the worker CA.");
     }
 }

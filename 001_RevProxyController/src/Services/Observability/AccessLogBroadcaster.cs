@@ -63,11 +63,11 @@ public sealed class AccessLogBroadcaster
                     // connections round-trips in sequence.
                     await _hub.Clients.Client(connectionId).SendAsync(LineMethodName, line, cancellationToken);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                 {
                     // The failure is caught per connection, so one bad connection doesn't stop
-                    // delivery to the rest. Cancellation surfaces here as an exception and is
-                    // swallowed too; the loops keep running.
+                    // delivery to the rest. Cancellation of the batch itself is not caught and ends
+                    // the loops.
                     _logger.LogDebug(ex, "Access-log line push to connection {ConnectionId} failed; dropping.", connectionId);
                 }
             }
