@@ -28,8 +28,8 @@ public sealed class UpstreamCasController : SiteResourceControllerBase
     public async Task<ActionResult<IReadOnlyList<UpstreamCaModel>>> List(Guid siteId, CancellationToken cancellationToken)
     {
         // Checked first so an unknown site returns 404 rather than an empty list.
-        var site = await DbContext.Sites.AnyAsync(s => s.SiteId == siteId, cancellationToken);
-        if (!site)
+        var siteExists = await DbContext.Sites.AnyAsync(s => s.SiteId == siteId, cancellationToken);
+        if (!siteExists)
         {
             return NotFound();
         }

@@ -22,16 +22,16 @@ public sealed class RevProxyDbContext : DbContext
     public static readonly Guid PlatformOrganizationId = new("00000000-0000-0000-0000-000000000001");
 
     // Drives the tenant query filters below.
-    private readonly ICurrentUserContext? ctx;
+    private readonly ICurrentUserContext? _currentUser;
 
     /// <summary>
-    /// currentUser may be null, but every tenant query filter dereferences ctx with the
-    /// null-forgiving operator, so queries on filtered tables expect a non-null current user.
+    /// currentUser may be null, but every tenant query filter dereferences _currentUser with
+    /// the null-forgiving operator, so queries on filtered tables expect a non-null current user.
     /// </summary>
     public RevProxyDbContext(DbContextOptions<RevProxyDbContext> options, ICurrentUserContext? currentUser)
         : base(options)
     {
-        ctx = currentUser;
+        _currentUser = currentUser;
     }
 
     public DbSet<SiteEntity> Sites => Set<SiteEntity>();
@@ -320,10 +320,10 @@ public sealed class RevProxyDbContext : DbContext
         // on insert. A SiteEntity added without an OrganizationId therefore lands in the platform
         // organization rather than the caller's.
         modelBuilder.Entity<SiteEntity>().Property(s => s.OrganizationId).HasDefaultValue(PlatformOrganizationId);
-        // EF Core reads the ctx field of the running context instance each time a query executes,
-        // so one cached model serves every request's user. A query with IsCrossOrg false returns
-        // only rows whose OrganizationId equals ctx.OrganizationId.
-        modelBuilder.Entity<SiteEntity>().HasQueryFilter(s => ctx!.IsCrossOrg || s.OrganizationId == ctx.OrganizationId);
+        // EF Core reads the _currentUser field of the running context instance each time a query
+        // executes, so one cached model serves every request's user. A query with IsCrossOrg false
+        // returns only rows whose OrganizationId equals _currentUser.OrganizationId.
+        modelBuilder.Entity<SiteEntity>().HasQueryFilter(s => _currentUser!.IsCrossOrg || s.OrganizationId == _currentUser.OrganizationId);
 
         modelBuilder.Entity<WorkerEntity>()
             .HasOne(w => w.Organization).WithMany().HasForeignKey(w => w.OrganizationId).OnDelete(DeleteBehavior.Restrict);
@@ -331,13 +331,13 @@ public sealed class RevProxyDbContext : DbContext
         modelBuilder.Entity<WorkerEntity>().Property(w => w.OrganizationId).HasDefaultValue(PlatformOrganizationId);
         // Workers follow the same filter as sites, so a non-cross-org caller cannot see another
         // organization's workers.
-        modelBuilder.Entity<WorkerEntity>().HasQueryFilter(w => ctx!.IsCrossOrg || w.OrganizationId == ctx.OrganizationId);
+        modelBuilder.Entity<WorkerEntity>().HasQueryFilter(w => _currentUser!.IsCrossOrg || w.OrganizationId == _currentUser.OrganizationId);
 
         modelBuilder.Entity<CertificateEntity>()
             .HasOne(c => c.Organization).WithMany().HasForeignKey(c => c.OrganizationId).OnDelete(DeleteBehavior.Restrict);
         modelBuilder.Entity<CertificateEntity>().HasIndex(c => c.OrganizationId);
         modelBuilder.Entity<CertificateEntity>().Property(c => c.OrganizationId).HasDefaultValue(PlatformOrganizationId);
-        modelBuilder.Entity<CertificateEntity>().HasQueryFilter(c => ctx!.IsCrossOrg || c.OrganizationId == ctx.OrganizationId);
+        modelBuilder.Entity<CertificateEntity>().HasQueryFilter(c => _currentUser!.IsCrossOrg || c.OrganizationId == _currentUser.OrganizationId);
 
         // CertificateVersion carries its own org reference and its own filter.
         modelBuilder.Entity<CertificateVersionEntity>()
@@ -347,13 +347,13 @@ public sealed class RevProxyDbContext : DbContext
         // Filtering versions separately keeps a direct query on CertificateVersions within the
         // caller's organization even when the parent certificate is not loaded. Nothing in this
         // model makes a version's OrganizationId equal its certificate's.
-        modelBuilder.Entity<CertificateVersionEntity>().HasQueryFilter(cv => ctx!.IsCrossOrg || cv.OrganizationId == ctx.OrganizationId);
+        modelBuilder.Entity<CertificateVersionEntity>().HasQueryFilter(cv => _currentUser!.IsCrossOrg || cv.OrganizationId == _currentUser.OrganizationId);
 
         modelBuilder.Entity<WorkerCertificateEntity>()
             .HasOne(wc => wc.Organization).WithMany().HasForeignKey(wc => wc.OrganizationId).OnDelete(DeleteBehavior.Restrict);
         modelBuilder.Entity<WorkerCertificateEntity>().HasIndex(wc => wc.OrganizationId);
         modelBuilder.Entity<WorkerCertificateEntity>().Property(wc => wc.OrganizationId).HasDefaultValue(PlatformOrganizationId);
-        modelBuilder.Entity<WorkerCertificateEntity>().HasQueryFilter(wc => ctx!.IsCrossOrg || wc.OrganizationId == ctx.OrganizationId);
+        modelBuilder.Entity<WorkerCertificateEntity>().HasQueryFilter(wc => _currentUser!.IsCrossOrg || wc.OrganizationId == _currentUser.OrganizationId);
 
         modelBuilder.Entity<JoinTokenEntity>()
             .HasOne(t => t.Organization).WithMany().HasForeignKey(t => t.OrganizationId).OnDelete(DeleteBehavior.Restrict);
@@ -361,19 +361,19 @@ public sealed class RevProxyDbContext : DbContext
         modelBuilder.Entity<JoinTokenEntity>().Property(t => t.OrganizationId).HasDefaultValue(PlatformOrganizationId);
         // Join tokens are filtered by organization as well, so a lookup by TokenHash without
         // cross-org rights finds only the caller's organization's tokens.
-        modelBuilder.Entity<JoinTokenEntity>().HasQueryFilter(t => ctx!.IsCrossOrg || t.OrganizationId == ctx.OrganizationId);
+        modelBuilder.Entity<JoinTokenEntity>().HasQueryFilter(t => _currentUser!.IsCrossOrg || t.OrganizationId == _currentUser.OrganizationId);
 
         modelBuilder.Entity<NotificationOutboxEntity>()
             .HasOne(n => n.Organization).WithMany().HasForeignKey(n => n.OrganizationId).OnDelete(DeleteBehavior.Restrict);
         modelBuilder.Entity<NotificationOutboxEntity>().HasIndex(n => n.OrganizationId);
         modelBuilder.Entity<NotificationOutboxEntity>().Property(n => n.OrganizationId).HasDefaultValue(PlatformOrganizationId);
-        modelBuilder.Entity<NotificationOutboxEntity>().HasQueryFilter(n => ctx!.IsCrossOrg || n.OrganizationId == ctx.OrganizationId);
+        modelBuilder.Entity<NotificationOutboxEntity>().HasQueryFilter(n => _currentUser!.IsCrossOrg || n.OrganizationId == _currentUser.OrganizationId);
 
         modelBuilder.Entity<AcmeAccountEntity>()
             .HasOne(a => a.Organization).WithMany().HasForeignKey(a => a.OrganizationId).OnDelete(DeleteBehavior.Restrict);
         modelBuilder.Entity<AcmeAccountEntity>().HasIndex(a => a.OrganizationId);
         modelBuilder.Entity<AcmeAccountEntity>().Property(a => a.OrganizationId).HasDefaultValue(PlatformOrganizationId);
-        modelBuilder.Entity<AcmeAccountEntity>().HasQueryFilter(a => ctx!.IsCrossOrg || a.OrganizationId == ctx.OrganizationId);
+        modelBuilder.Entity<AcmeAccountEntity>().HasQueryFilter(a => _currentUser!.IsCrossOrg || a.OrganizationId == _currentUser.OrganizationId);
 
         modelBuilder.Entity<SystemSettingEntity>(entity =>
         {
@@ -385,11 +385,10 @@ public sealed class RevProxyDbContext : DbContext
             entity.Property(s => s.UpdatedBy).HasMaxLength(255);
             // Guid.Empty = the global scope, visible to everyone; org rows otherwise.
             entity.Property(s => s.OrganizationId).ValueGeneratedNever().HasDefaultValue(Guid.Empty);
-            var globalSentinel = Guid.Empty;
             // Rows in the global scope pass this filter for every caller. Rows of any other
             // organization are visible only to that organization or to cross-org callers.
             entity.HasQueryFilter(s =>
-                ctx!.IsCrossOrg || s.OrganizationId == globalSentinel || s.OrganizationId == ctx.OrganizationId);
+                _currentUser!.IsCrossOrg || s.OrganizationId == Guid.Empty || s.OrganizationId == _currentUser.OrganizationId);
         });
     }
 }

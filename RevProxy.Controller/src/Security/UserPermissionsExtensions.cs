@@ -18,13 +18,13 @@ public static class UserPermissionsExtensions
     public static UserPermissions DeriveFrom(UserRoles roles)
     {
         var isAdmin = roles.HasFlag(UserRoles.PlatformAdmin);
-        var isProjectOwner = roles.HasFlag(UserRoles.OrgAdmin);
+        var isOrgAdmin = roles.HasFlag(UserRoles.OrgAdmin);
         // An org admin is treated as an org member, so org admins always receive CanReadAudit below.
-        var isProjectUser = roles.HasFlag(UserRoles.OrgMember) | isProjectOwner;
-        var canReadAnyUser = isAdmin || roles.HasFlag(UserRoles.PlatformSupport);
+        var isOrgMember = roles.HasFlag(UserRoles.OrgMember) | isOrgAdmin;
+        var canViewAllOrgs = isAdmin || roles.HasFlag(UserRoles.PlatformSupport);
 
         // Starts empty, so a value with no recognised flags gets no permissions at all.
-        UserPermissions permissions = 0;
+        UserPermissions permissions = UserPermissions.None;
 
         if (isAdmin)
         {
@@ -36,13 +36,13 @@ public static class UserPermissionsExtensions
                 UserPermissions.CanReplayOutbox;
         }
 
-        if (canReadAnyUser)
+        if (canViewAllOrgs)
         {
             permissions |= UserPermissions.CanViewAllOrgs;
         }
 
         // Admins receive the organization permissions too, even without the OrgAdmin flag.
-        if (isProjectOwner || isAdmin)
+        if (isOrgAdmin || isAdmin)
         {
             permissions |=
                 UserPermissions.CanManageSites |
@@ -51,9 +51,9 @@ public static class UserPermissionsExtensions
                 UserPermissions.CanManageServiceAccounts;
         }
 
-        // PlatformSupport alone gets CanReadAudit through canReadAnyUser; a value with none
+        // PlatformSupport alone gets CanReadAudit through canViewAllOrgs; a value with none
         // of these flags still gets nothing.
-        if (isProjectUser || canReadAnyUser)
+        if (isOrgMember || canViewAllOrgs)
         {
             permissions |= UserPermissions.CanReadAudit;
         }

@@ -72,11 +72,11 @@ public sealed class WorkerCertificateValidator
             using var scope = scopeFactory.CreateScope();
             var dbContext = scope.ServiceProvider.GetRequiredService<RevProxyDbContext>();
 
-            var @record = await dbContext.WorkerCertificates
+            var workerCertificate = await dbContext.WorkerCertificates
                 .AsNoTracking()
                 .FirstOrDefaultAsync(cert => cert.Thumbprint == thumbprint, context.HttpContext.RequestAborted);
 
-            if (@record is null)
+            if (workerCertificate is null)
             {
                 logger.LogWarning("Rejecting worker client cert {Thumbprint}: no matching worker record.", thumbprint);
                 context.Fail("Unknown worker certificate.");
@@ -85,7 +85,7 @@ public sealed class WorkerCertificateValidator
 
             var worker = await dbContext.Workers
                 .AsNoTracking()
-                .FirstOrDefaultAsync(w => w.WorkerId == @record.WorkerId, context.HttpContext.RequestAborted);
+                .FirstOrDefaultAsync(w => w.WorkerId == workerCertificate.WorkerId, context.HttpContext.RequestAborted);
 
             if (worker is null)
             {
@@ -113,7 +113,7 @@ public sealed class WorkerCertificateValidator
             // Successful authentication proves possession of THIS cert, so any
             // predecessor cert it superseded is revoked. Best-effort — failures are
             // logged and never fail authentication.
-            await RevokePredecessorsAsync(dbContext, @record.WorkerCertificateId, worker.WorkerId, context.HttpContext.RequestAborted);
+            await RevokePredecessorsAsync(dbContext, workerCertificate.WorkerCertificateId, worker.WorkerId, context.HttpContext.RequestAborted);
         }
         catch (Exception ex)
         {
