@@ -305,7 +305,7 @@ namespace RevProxy.Controller.Controllers
 
 		[HttpGet("sites/{siteId:guid}/traffic-series")]
 		public async Task<ActionResult<SiteTrafficSeriesResponseModel>> GetSiteTrafficSeries(
-			System.Guid siteId,
+			Guid siteId,
 			[FromQuery] int windowHours = 24,
 			CancellationToken cancellationToken = default)
 		{
@@ -434,7 +434,7 @@ namespace RevProxy.Controller.Controllers
 
 		[HttpGet("sites/{siteId:guid}/latency")]
 		public async Task<ActionResult<SiteLatencyResponseModel>> GetSiteLatency(
-			System.Guid siteId,
+			Guid siteId,
 			[FromQuery] int windowHours = 24,
 			CancellationToken cancellationToken = default)
 		{
@@ -594,7 +594,7 @@ namespace RevProxy.Controller.Controllers
 			{
 				// AccessLogFormatter.Format is the canonical writer for the on-disk format and is reused here so the formatted output stays
 				// identical to what the proxy writes natively.
-				var line = RevProxy.Models.AccessLogFormatter.Format(row.ToLineModel());
+				var line = AccessLogFormatter.Format(row.ToLineModel());
 				await writer.WriteLineAsync(line.AsMemory(), cancellationToken);
 
 				// Worked example: 1000 rows flush at 256, 512 and 768, and the last 232 go out in

@@ -62,7 +62,7 @@ public abstract class SiteResourceControllerBase : ControllerBase
     {
         // HttpContext is null when the controller is invoked outside a request, so the header
         // check is skipped rather than throwing.
-        if (HttpContext is null || !Request.Headers.TryGetValue("If-Match", out var ifMatch))
+        if (HttpContext is null || !Request.Headers.TryGetValue(OptimisticConcurrency.IfMatchHeader, out var ifMatch))
         {
             return null;
         }

@@ -56,13 +56,13 @@ public sealed class WorkerAccessLogController : ControllerBase
             .Select(s => new { s.SiteId, s.OrganizationId })
             .ToDictionaryAsync(row => row.SiteId, row => row.OrganizationId, cancellationToken);
 
-        var entries = new List<RevProxy.Controller.Data.Telemetry.AccessLogEntity>(batch.Entries.Count);
+        var entries = new List<AccessLogEntity>(batch.Entries.Count);
         foreach (var entry in batch.Entries)
         {
             if (entry.Proxy.SiteId is not { } siteId || !organizationIdBySite.TryGetValue(siteId, out var organizationId))
                 continue; // Entry didn't map back to a site this controller knows about.
 
-            entries.Add(new RevProxy.Controller.Data.Telemetry.AccessLogEntity
+            entries.Add(new AccessLogEntity
             {
                 OccurredAt = entry.Request.Timestamp.UtcDateTime,
                 OrganizationId = organizationId,

@@ -1,4 +1,5 @@
 using System.Net.Http;
+using Microsoft.AspNetCore.Authentication.Certificate;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -13,7 +14,7 @@ namespace RevProxy.Controller.Controllers;
 /// buffer — telemetry is allowed to be lost, it must never starve worker state reporting.
 /// </summary>
 [ApiController]
-[Authorize(AuthenticationSchemes = "Certificate", Policy = "RevProxy.Worker")]
+[Authorize(AuthenticationSchemes = CertificateAuthenticationDefaults.AuthenticationScheme, Policy = "RevProxy.Worker")]
 [Route("worker/otlp/v1")]
 public sealed class WorkerOtlpController : ControllerBase
 {

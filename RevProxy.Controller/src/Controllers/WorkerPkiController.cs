@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authentication.Certificate;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -47,7 +48,7 @@ public sealed class WorkerPkiController : ControllerBase
     /// the presented one is still valid — clean fingerprint rotation, and a key compromise cannot
     /// be "renewed" with the same cert.
     /// </summary>
-    [Authorize(AuthenticationSchemes = "Certificate", Policy = "RevProxy.Worker")]
+    [Authorize(AuthenticationSchemes = CertificateAuthenticationDefaults.AuthenticationScheme, Policy = "RevProxy.Worker")]
     [HttpPost("renew-certificate")]
     public async Task<ActionResult<WorkerRenewCertificateResponseModel>> RenewCertificate(
         WorkerRenewCertificateRequestModel model,

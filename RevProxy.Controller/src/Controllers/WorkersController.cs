@@ -33,8 +33,7 @@ public sealed class WorkersController : ControllerBase
         CancellationToken cancellationToken)
     {
         IQueryable<WorkerEntity> query = _dbContext.Workers
-            .Include(worker => worker.Region)
-            .AsQueryable();
+            .Include(worker => worker.Region);
 
         // Retired workers are left out unless the caller passes exactly true; a missing value
         // counts as false.

@@ -50,7 +50,7 @@ public static class ObservabilitySetup
                 .AddService(serviceName: serviceName, serviceVersion: typeof(ObservabilitySetup).Assembly.GetName().Version?.ToString())
                 .AddEnvironmentVariableDetector())
             .WithTracing(tracing => tracing
-                .AddSource("RevProxy.Controller")
+                .AddSource(ControllerTelemetry.ActivitySourceName)
                 .AddAspNetCoreInstrumentation(options =>
                 {
                     // Health probes are left out of traces so frequent polling does not flood the
@@ -60,7 +60,7 @@ public static class ObservabilitySetup
                 .AddHttpClientInstrumentation()
                 .AddOtlpExporter(otlp => otlp.Endpoint = endpoint))
             .WithMetrics(metrics => metrics
-                .AddMeter("RevProxy.Controller")
+                .AddMeter(ControllerTelemetry.MeterName)
                 .AddRuntimeInstrumentation()
                 .AddAspNetCoreInstrumentation()
                 .AddHttpClientInstrumentation()

@@ -84,7 +84,7 @@ public sealed class RoleMappingClaimsTransformation : IClaimsTransformation
             identity.AddClaim(new Claim(ClaimTypes.Role, roleToAdd));
             // When the identity uses a non-standard role claim type, the role is also written
             // under that type so IsInRole and role-based policies see it.
-            if (!string.Equals(roleClaimType, ClaimTypes.Role, System.StringComparison.Ordinal))
+            if (!string.Equals(roleClaimType, ClaimTypes.Role, StringComparison.Ordinal))
             {
                 identity.AddClaim(new Claim(roleClaimType, roleToAdd));
             }
