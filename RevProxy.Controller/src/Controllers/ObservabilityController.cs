@@ -48,7 +48,7 @@ namespace RevProxy.Controller.Controllers
 		}
 
         // ------------------------------------------------------------------
-        // 1. Site traffic summary
+        // Site traffic summary
         // ------------------------------------------------------------------
 
         [HttpGet("sites/traffic")]
@@ -112,7 +112,7 @@ namespace RevProxy.Controller.Controllers
 		}
 
 		// ------------------------------------------------------------------
-		// 2. Errors timeseries - 4xx/5xx per bucket.
+		// Errors timeseries - 4xx/5xx per bucket.
 		//    Windows up to 30d; windows of at most 72h use hourly buckets, longer
 		//    windows fall through to day buckets so the 30d chart stays readable.
 		// ------------------------------------------------------------------
@@ -172,7 +172,7 @@ namespace RevProxy.Controller.Controllers
         }
 
 		// ------------------------------------------------------------------
-		// 3. Top sites by error volume (4xx + 5xx).
+		// Top sites by error volume (4xx + 5xx).
 		// ------------------------------------------------------------------
 
 		[HttpGet("errors/top-sites")]

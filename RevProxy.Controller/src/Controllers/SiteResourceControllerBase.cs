@@ -110,8 +110,8 @@ public abstract class SiteResourceControllerBase : ControllerBase
         => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
 
     /// <summary>
-    /// Lowercasing before Distinct makes the case-insensitive comparer redundant but harmless; "
-    /// A.com" and "a.COM" both become "a.com".
+    /// Lowercasing before Distinct makes the case-insensitive comparer redundant but harmless;
+    /// "A.com" and "a.COM" both become "a.com".
     /// </summary>
     protected static List<string> NormalizeHosts(IEnumerable<string> hosts) => hosts
         .Where(host => !string.IsNullOrWhiteSpace(host))

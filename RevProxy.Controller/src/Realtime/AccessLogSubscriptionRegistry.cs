@@ -4,8 +4,8 @@ namespace RevProxy.Controller.Realtime;
 
 /// <summary>
 /// Per-subscription state Hub keeps per connection. SiteId is the only required field
-/// (foundation §13.2 requires site-scoped subscriptions for operators); Filter narrows
-/// the stream further per §13.4 ("live tail with filters").
+/// (subscriptions are site-scoped for operators); Filter narrows the stream further
+/// ("live tail with filters").
 /// </summary>
 /// <param name="SiteId">Subscribed site. Always required.</param>
 /// <param name="Filter">Optional client-supplied filter; null = broadcast every persisted row for the site.</param>
@@ -16,11 +16,10 @@ public sealed record AccessLogSubscription(Guid SiteId, Models.AccessLogFilter? 
 /// decide which connections receive each persisted access-log row.
 /// </summary>
 /// <remarks>
-/// Sim-scope decision (2026-12-26): the cardinality is bounded (foundation §28 scenario
-/// 16 caps at sub-thousand SSE connections per Controller replica) so a
-/// <see cref="ConcurrentDictionary{TKey,TValue}"/>-backed registry is the right size for
-/// Unit 1. A horizontally sharded Controller (Unit 2+) would route broadcasts via a
-/// shared message bus + per-node Hub gateway; the registry stays per-node.
+/// The cardinality is bounded (sub-thousand SSE connections per Controller replica) so a
+/// <see cref="ConcurrentDictionary{TKey,TValue}"/>-backed registry is the right size. A
+/// horizontally sharded Controller would route broadcasts via a shared message bus +
+/// per-node Hub gateway; the registry stays per-node.
 /// </remarks>
 public sealed partial class AccessLogSubscriptionRegistry
 {
