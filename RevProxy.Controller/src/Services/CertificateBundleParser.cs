@@ -138,7 +138,7 @@ public static class CertificateBundleParser
 
         // Skip(1) drops the leaf, so the elements list only the certificates above it, in chain
         // order.
-        CertificateChainElementModel[] elements = chain.ChainElements.Cast<X509ChainElement>().Skip(1).Select(element => new CertificateChainElementModel
+        CertificateChainElementModel[] elements = chain.ChainElements.Skip(1).Select(element => new CertificateChainElementModel
         {
             Subject = element.Certificate.Subject,
             Issuer = element.Certificate.Issuer,
